@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace DevOpsBatchAttachmentTool
 {
     /// <summary>
-    /// Prompts for three values, connects with a personal access token, then processes the folder.
+    /// Prompts for four values, connects with a personal access token, then processes the folder.
     /// </summary>
     public class Program
     {
@@ -27,6 +27,7 @@ namespace DevOpsBatchAttachmentTool
         ╚══════╝    ╚═╝    ╚════╝     ╚═╝    ╚════╝ ╚═╝     ╚═╝╚══════╝                   
 
 Enter the Folder location of all attachments: 
+Enter Organization URL: 
 Enter personal access token: 
 Enter Project Name: 
 
@@ -35,8 +36,9 @@ Example: Attachments/ThisIsAnExampleFile.png
             var wallet = new Dictionary<string, string>();
             Console.WriteLine(badAssText);
             Console.WriteLine("Folder location:");
-            // The folder answer is stored under "_url" and used both as the service URI and as the
-            // folder to scan, so one path must serve as both.
+            wallet.Add(key: "_source", value: Console.ReadLine());
+
+            Console.WriteLine("Enter Organization URL:");
             wallet.Add(key: "_url", value: Console.ReadLine());
 
             Console.WriteLine("Enter Personal Access Token");
@@ -70,7 +72,7 @@ Example: Attachments/ThisIsAnExampleFile.png
             }
             
             // Stop if user error
-            if(wallet["_url"]==null || wallet["_personalAccessToken"]==null || wallet["_projectName"]==null || wallet["_url"]==null)
+            if(wallet["_url"]==null || wallet["_personalAccessToken"]==null || wallet["_projectName"]==null || wallet["_source"]==null)
             {
                 Console.ForegroundColor = ConsoleColor.DarkRed;
                 Console.WriteLine("**You are still here. Starting process again... Yay!" 
@@ -96,7 +98,7 @@ Example: Attachments/ThisIsAnExampleFile.png
             BatchAttachments._witClient = connection.GetClient<WorkItemTrackingHttpClient>();
             BatchAttachments._projectName = wallet["_projectName"];
 
-            ba.MatchWorkItem(wallet["_url"]);
+            ba.MatchWorkItem(wallet["_source"]);
             
             // Pause screen to see errors.
             Console.ReadKey();
