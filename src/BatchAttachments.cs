@@ -54,8 +54,8 @@ namespace DevOpsBatchAttachmentTool
                     if (long.TryParse(finalFileName, out workItemNumber) == true)
                     {
                         // Narrowed to int for UpdateWorkItemAsync; a number above int.MaxValue
-                        // wraps to a different id in an unchecked context.
-                        long result = workItemNumber;
+                        // throws before the upload and is logged below.
+                        int result = checked((int)workItemNumber);
 
                         // Create an attachment from the file
                         Task<AttachmentReference> taskAttachmentRef = _witClient.CreateAttachmentAsync(filename, uploadType: "simple");

@@ -81,9 +81,13 @@ Example: Attachments/ThisIsAnExampleFile.png
                 System.Threading.Thread.Sleep(10000);
                 Console.ForegroundColor = _hostconsolecolor;
                 Console.Clear();
-                // Restarts by recursion; if input stays at end of stream this repeats every 10
-                // seconds and the stack keeps growing.
-                Main(null);
+                // Restarts by recursion at a terminal, where input goes on after end of stream;
+                // redirected input stays ended, so the run stops there.
+                if (!Console.IsInputRedirected)
+                {
+                    Main(null);
+                }
+                return;
             }
 
             // Create instance of VSSconnection using PAT
