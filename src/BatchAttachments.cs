@@ -55,7 +55,7 @@ namespace DevOpsBatchAttachmentTool
                     {
                         // Narrowed to int for UpdateWorkItemAsync; a number above int.MaxValue
                         // throws before the upload and is logged below.
-                        int result = checked((int)workItemNumber);
+                        int workItemId = checked((int)workItemNumber);
 
                         // Create an attachment from the file
                         Task<AttachmentReference> taskAttachmentRef = _witClient.CreateAttachmentAsync(filename, uploadType: "simple");
@@ -87,7 +87,7 @@ namespace DevOpsBatchAttachmentTool
                             }
                         };
                         // Task to update the work item
-                        Task<WorkItem> taskUpdated = _witClient.UpdateWorkItemAsync(patchDocument, (int)result);
+                        Task<WorkItem> taskUpdated = _witClient.UpdateWorkItemAsync(patchDocument, workItemId);
                         WorkItem workItemToUpdate = taskUpdated.Result;
                         Console.WriteLine("Attached remote attachment. Work item id: {0}, rev {1}.", workItemToUpdate.Id,
                         workItemToUpdate.Rev);
