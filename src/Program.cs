@@ -98,7 +98,7 @@ Example: Attachments/ThisIsAnExampleFile.png
             // Share the connection and project name
             BatchAttachments._connection = connection;
             // Stored statically so MatchWorkItem can use it without parameters; must be set before
-            // line 209.
+            // MatchWorkItem runs.
             BatchAttachments._witClient = connection.GetClient<WorkItemTrackingHttpClient>();
             BatchAttachments._projectName = wallet["_projectName"];
 
